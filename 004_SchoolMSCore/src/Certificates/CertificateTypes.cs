@@ -3,9 +3,9 @@ namespace SchoolMS.Core.Certificates;
 public static class CertificateTypes
 {
     /// <summary>
-    /// Declaration order of the enum.
+    /// Declaration order of the enum, each kind once: an alias shares its kind's value.
     /// </summary>
-    public static readonly CertificateType[] All = Enum.GetValues<CertificateType>();
+    public static readonly CertificateType[] All = Enum.GetValues<CertificateType>().Distinct().ToArray();
 
     /// <summary>The letter a type's numbers begin with: TC/0001.</summary>
     public static string Prefix(CertificateType type) => type switch

@@ -1,5 +1,3 @@
-using SchoolMS.Core.School;
-
 namespace SchoolMS.Core.Exams;
 
 /// <summary>One subject of one student, across every chosen exam.</summary>

@@ -1,5 +1,3 @@
-using SchoolMS.Core.Text;
-
 namespace SchoolMS.Core.Reporting;
 
 /// <summary>Column alignment for the table's data cells.</summary>
