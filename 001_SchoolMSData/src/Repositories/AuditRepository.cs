@@ -1,6 +1,5 @@
 using Dapper;
 using SchoolMS.Core.Auth;
-using SchoolMS.Core.Exceptions;
 
 namespace SchoolMS.Data.Repositories;
 

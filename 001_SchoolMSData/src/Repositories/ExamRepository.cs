@@ -2,7 +2,6 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 using SchoolMS.Core.Attendance;
 using SchoolMS.Core.Auth;
-using SchoolMS.Core.Enrollments;
 using SchoolMS.Core.Exams;
 
 namespace SchoolMS.Data.Repositories;

@@ -1,9 +1,5 @@
 using Dapper;
-using SchoolMS.Core.Academics;
-using SchoolMS.Core.Results;
 using SchoolMS.Core.Students;
-using SchoolMS.Core.Subjects;
-using SchoolMS.Core.Users;
 
 namespace SchoolMS.Data.Repositories;
 
