@@ -6,7 +6,7 @@ namespace SchoolMS.Data;
 /// <summary>Creates the database file and brings its schema up to date.</summary>
 public static class DatabaseInitializer
 {
-    /// <returns>The number of migrations applied in this run.</returns>
+    /// <returns>The schema version of the database after this run.</returns>
     public static int Initialize(SqliteConnectionFactory connectionFactory)
     {
         var directory = Path.GetDirectoryName(connectionFactory.DatabasePath);
@@ -21,7 +21,7 @@ public static class DatabaseInitializer
             connection.Execute("PRAGMA journal_mode = WAL;");
         }
 
-        // Returns the number of migrations applied, which is 0 when the schema is already current.
+        // A database already at the latest version has nothing applied and keeps its version.
         return new MigrationRunner(connectionFactory).Run(MigrationRunner.LoadEmbedded());
     }
 }
