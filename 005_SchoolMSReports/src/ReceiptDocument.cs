@@ -45,7 +45,7 @@ public sealed class ReceiptDocument : IDocument
 
     /// <summary>
     /// The page layout is chosen by the configured receipt format; any value other than A5 or
-    /// Thermal80 falls through to the two-copy A4 sheet.
+    /// Thermal80mm falls through to the two-copy A4 sheet.
     /// </summary>
     public void Compose(IDocumentContainer container)
     {
@@ -61,7 +61,7 @@ public sealed class ReceiptDocument : IDocument
                 });
                 break;
 
-            case ReceiptFormat.Thermal80:
+            case ReceiptFormat.Thermal80mm:
                 container.Page(page =>
                 {
                     // A continuous page grows in height to fit the content, matching a paper roll

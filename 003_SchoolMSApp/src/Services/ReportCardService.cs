@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using SchoolMS.Core;
+using SchoolMS.Core.Attendance;
 using SchoolMS.Core.Exams;
 using SchoolMS.Data.Repositories;
 using SchoolMS.Reports;

@@ -2,6 +2,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace SchoolMS.App.Services;
 
+/// <summary>How a toast looks: its glyph and how long it stays.</summary>
+public enum ToastKind { Success, Info, Warning, Error }
+
 /// <summary>
 /// One on-screen notice; message and kind are fixed at creation.
 /// </summary>

@@ -10,6 +10,13 @@ public sealed class AcademicSession
     public bool IsCurrent { get; set; }
 
     public override string ToString() => Name;
+
+    /// <summary>The April-to-March school year that a date falls in, e.g. 2026-27.</summary>
+    public static (string Name, DateOnly Start, DateOnly End) SuggestFor(DateOnly date)
+    {
+        var year = date.Month >= 4 ? date.Year : date.Year - 1;
+        return ($"{year}-{(year + 1) % 100:00}", new DateOnly(year, 4, 1), new DateOnly(year + 1, 3, 31));
+    }
 }
 
 /// <summary>A class (grade), e.g. Nursery or X, in display order.</summary>
@@ -20,6 +27,10 @@ public sealed class SchoolClass
     public int DisplayOrder { get; set; }
 
     public override string ToString() => Name;
+
+    /// <summary>The classes a new school starts with, in order.</summary>
+    public static readonly string[] StandardClasses =
+        ["Nursery", "LKG", "UKG", "1", "2", "3", "4", "5", "6", "7", "8", "9", "10", "11", "12"];
 }
 
 /// <summary>A section of one class, e.g. A.</summary>
@@ -45,6 +56,9 @@ public sealed class SchoolProfile
     public string Board { get; set; } = "";
     public string AffiliationNo { get; set; } = "";
     public byte[]? Logo { get; set; }
+
+    /// <summary>The boards offered for Board.</summary>
+    public static readonly string[] Boards = ["CBSE", "ICSE", "State Board", "IB", "Other"];
 
     /// <summary>Address, city, state and pincode on one line, skipping the blank parts.</summary>
     public string FullAddress => string.Join(", ",

@@ -1,7 +1,7 @@
 namespace SchoolMS.Core.Payroll;
 
 /// <summary>Whether a salary component is added to or taken from pay. (Part 5.16.2)</summary>
-public enum ComponentKind { Earning, Deduction }
+public enum ComponentKind { Earning, Deduction, Allowance = Earning }
 
 /// <summary>How a salary component is worked out. (Part 5.16.1 — Tally's "Calculation Type".)</summary>
 public enum ComponentCalc
@@ -12,6 +12,7 @@ public enum ComponentCalc
     PercentOfBasic,
     /// <summary>A share of the month's total earnings (e.g. profession tax on gross).</summary>
     PercentOfGross,
+    Amount = Fixed, FixedAmount = Fixed, OfBasic = PercentOfBasic, OfGross = PercentOfGross,
 }
 
 /// <summary>Bank, cash or cheque; stored by name. (Part 5.16.3)</summary>

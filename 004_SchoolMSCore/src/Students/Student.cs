@@ -30,6 +30,10 @@ public sealed class Student
     public DateOnly? LeftDate { get; set; }
     public string LeftReason { get; set; } = "";
 
+    /// <summary>The documents an admission may collect; Documents holds the received ones joined with "; ".</summary>
+    public static readonly string[] DocumentTypes =
+        ["Birth certificate", "Transfer certificate", "Report card", "Aadhaar card", "Caste certificate", "Photographs"];
+
     /// <summary>The choices offered for Category, Religion and Blood group.</summary>
     public static readonly string[] Categories = ["General", "OBC", "SC", "ST", "EWS"];
     public static readonly string[] Religions = ["Hindu", "Muslim", "Christian", "Sikh", "Buddhist", "Jain", "Other"];

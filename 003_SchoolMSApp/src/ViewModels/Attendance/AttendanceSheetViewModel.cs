@@ -5,7 +5,6 @@ using SchoolMS.App.Services;
 using SchoolMS.App.ViewModels.Base;
 using SchoolMS.Core.Attendance;
 using SchoolMS.Core.Common;
-using SchoolMS.Core.Exceptions;
 using SchoolMS.Data.Repositories;
 
 namespace SchoolMS.App.ViewModels.Attendance;
@@ -325,7 +324,7 @@ public sealed partial class StaffAttendanceViewModel(
     protected override async Task<(IReadOnlyList<MarkRow> Rows, SheetInfo? Sheet)> LoadRowsAsync(Action changed)
     {
         var (data, sheet) = await Attendance.GetStaffSheetAsync(Day);
-        var rows = data.Select(r => new MarkRow(r.Staff.Id, r.Staff.EmployeeCode, r.Staff.Name, r.Staff.Designation,
+        var rows = data.Select(r => new MarkRow(r.Member.Id, r.Member.EmployeeCode, r.Member.Name, r.Member.Designation,
                                                 r.Status, r.Remarks, changed)).ToList();
         return (rows, sheet);
     }

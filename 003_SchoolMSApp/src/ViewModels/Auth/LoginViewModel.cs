@@ -68,12 +68,12 @@ public sealed partial class LoginViewModel : ObservableObject
 
 			switch (result)
 			{
-				case LoginResult.Ok:
+				case LoginResult.Success:
 					Password = "";
 					await _shell.OnSignedInAsync(user!);
 					break;
 
-				case LoginResult.IsDisabled:
+				case LoginResult.Disabled:
 					ErrorMessage = "This account has been disabled. Please contact the administrator.";
 					break;
 

@@ -269,7 +269,7 @@ public sealed partial class CertificatesViewModel : PageViewModel
             : "";
         string? reason = await Ui.PromptAsync($"Cancel {certificate.Number}",
             "The certificate stays in the register marked as cancelled." + consequence,
-            "Reason for cancelling", "Yes, cancel it", required: true);
+            "Reason for cancelling", "Yes, cancel it");
         // A null reason means the prompt was dismissed, so nothing is cancelled.
         if (reason is null)
         {

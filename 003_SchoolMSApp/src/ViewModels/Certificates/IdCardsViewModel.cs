@@ -103,7 +103,7 @@ public sealed partial class IdCardsViewModel(
             var filter = new StudentFilter(session.SessionId, null, SelectedClass.Id, SelectedSection?.Value, EnrollmentStatus.Active, true);
             // The large page size gets the whole class in one page; a class over 20,000 students
             // would be cut short.
-            foreach (var s in await students.SearchAsync(filter, pageSize: 20_000))
+            foreach (var s in await students.SearchAsync(filter, limit: 20_000))
                 Rows.Add(new IdCardRow(s, UpdateSummary));
         }
         OnPropertyChanged(nameof(HasRows));

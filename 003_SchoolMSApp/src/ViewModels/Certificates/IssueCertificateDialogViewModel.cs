@@ -46,7 +46,7 @@ public sealed partial class IssueCertificateDialogViewModel : DialogViewModel
                 draft.Fields.GetValueOrDefault(spec.Key, "")) { Number = ++n });
         IssueDate = draft.IssuedOn.ToDateTime(TimeOnly.MinValue);
 
-        if (draft.Type == CertificateType.CharacterSportsRecord)
+        if (draft.Type == CertificateType.Fee)
         {
             // An empty or missing feeItems value yields no items and the "no fees" text rather
             // than a zero total.

@@ -100,7 +100,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         // Up to 20,000 active pupils are read once, and the counts, class bars and birthdays all
         // come from that single list.
         var students = await _students.SearchAsync(new StudentFilter(_session.SessionId,
-            Status: StudentStatus.Active, IncludeLeft: true), 20_000);
+            Status: StudentStatus.Active), 20_000);
         ActiveStudents = students.Count;
         HasNoStudents = students.Count == 0;
         GenderSplit = $"{Plural(students.Count(s => s.Gender == Gender.Male), "boy")} · {Plural(students.Count(s => s.Gender == Gender.Female), "girl")}";
@@ -176,7 +176,7 @@ public sealed partial class DashboardViewModel : PageViewModel
                 // stay visible; a month at half the peak gets 75 of the 150 units.
                 MonthBars.Add(new MonthBar(month.ToString("MMM", CultureInfo.InvariantCulture), total,
                     Math.Max(3, ChartHeight * total.Paise / peak),
-                    isCurrent: month.Month == today.Month && month.Year == today.Year));
+                    IsCurrent: month.Month == today.Month && month.Year == today.Year));
             }
 
             RecentReceipts.Clear();

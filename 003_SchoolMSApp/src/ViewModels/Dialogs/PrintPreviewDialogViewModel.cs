@@ -105,7 +105,7 @@ public sealed partial class PrintPreviewDialogViewModel : DialogViewModel
                 // no scaling.
                 page.Children.Add(new System.Windows.Controls.Image { Source = bitmap, Width = widthPt, Height = heightPt });
                 var content = new PageContent();
-                content.AddChild(page);
+                content.Child = page;
                 document.Pages.Add(content);
             }
 

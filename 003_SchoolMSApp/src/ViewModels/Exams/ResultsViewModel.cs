@@ -251,7 +251,7 @@ public sealed partial class ResultsViewModel : PageViewModel
         if (_results.Any(r => !r.Complete)
             && !await Ui.ConfirmAsync("Some marks are missing",
                 "Some students have marks still to be entered. Print report cards anyway?",
-                "Print anyway", destructive: false))
+                "Print anyway", danger: false))
             return;
 
         var cards = new List<ReportCardData>();

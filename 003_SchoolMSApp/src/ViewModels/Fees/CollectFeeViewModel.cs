@@ -115,7 +115,7 @@ public sealed partial class CollectFeeViewModel : PageViewModel
     [NotifyPropertyChangedFor(nameof(NeedsReference), nameof(ReferenceLabel))]
     public partial PaymentMode Mode { get; set; }
 
-    public FilterOption<PaymentMode>[] Modes { get; } = Enum.GetValues<PaymentMode>()
+    public FilterOption<PaymentMode>[] Modes { get; } = Enum.GetValues<PaymentMode>().Distinct()
         .Select(m => new FilterOption<PaymentMode>(m, FeeText.Describe(m))).ToArray();
 
     public FilterOption<PaymentMode>? SelectedMode
@@ -352,7 +352,7 @@ public sealed partial class CollectFeeViewModel : PageViewModel
         // it. Cancelling the prompt collects nothing.
         if (NeedsReference && string.IsNullOrWhiteSpace(Reference)
             && !await Ui.ConfirmAsync("No reference",
-                $"No {ReferenceLabel.ToLowerInvariant()} entered. Collect anyway?", "Collect", destructive: false))
+                $"No {ReferenceLabel.ToLowerInvariant()} entered. Collect anyway?", "Collect", danger: false))
         {
             return;
         }

@@ -23,7 +23,7 @@ public sealed partial class FeeHeadDialogViewModel : DialogViewModel
     /// An Id of 0 marks a head not yet saved, so the same dialog serves both add and edit.
     /// </summary>
     public override string Title => _id == 0 ? "Add fee head" : "Edit fee head";
-    public FeeFrequency[] Frequencies { get; } = Enum.GetValues<FeeFrequency>();
+    public FeeFrequency[] Frequencies { get; } = Enum.GetValues<FeeFrequency>().Distinct().ToArray();
 
     [ObservableProperty] private string _name;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(FrequencyHelp))] private FeeFrequency _frequency;

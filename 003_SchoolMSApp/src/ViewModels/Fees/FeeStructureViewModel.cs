@@ -191,7 +191,7 @@ public sealed partial class FeeStructureViewModel : PageViewModel
         // If there are unsaved amounts, reloading after the dialog would silently
         // discard them — so either save first, or stop here.
         if (IsDirty && !await Ui.ConfirmAsync("Unsaved amounts",
-            "You have unsaved fee amounts. Save them first?", "Save", destructive: false))
+            "You have unsaved fee amounts. Save them first?", "Save", danger: false))
             return;
 
         // The save happens before the dialog opens, because the reload after a head change

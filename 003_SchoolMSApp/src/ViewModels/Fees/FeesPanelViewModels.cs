@@ -110,7 +110,7 @@ public sealed partial class StudentFeesPanelViewModel : ObservableObject, IActiv
             // visible.
             Receipts.Clear();
             var filter = new ReceiptFilter { StudentId = _studentId };
-            foreach (Receipt receipt in await _fees.ListReceiptsAsync(filter, take: 5000))
+            foreach (Receipt receipt in await _fees.ListReceiptsAsync(filter, limit: 5000))
             {
                 Receipts.Add(receipt);
             }
@@ -139,7 +139,7 @@ public sealed partial class StudentFeesPanelViewModel : ObservableObject, IActiv
     private async Task FeeSetupAsync()
     {
         // Archived heads are left out, so only current heads can be picked in the dialog.
-        IReadOnlyList<FeeHead> allHeads = await _fees.GetHeadsAsync(includeArchived: false);
+        IReadOnlyList<FeeHead> allHeads = await _fees.GetHeadsAsync(includeInactive: false);
         List<FeeHead> heads = [.. allHeads];
         StudentFeeSetup? existing = await _fees.GetStudentSetupAsync(_studentId, _session.SessionId);
         var dialog = new StudentFeeSetupDialogViewModel(heads, existing, SessionName);

@@ -145,7 +145,7 @@ public sealed partial class ReceiptsViewModel : PageViewModel
             + "The fees will show as unpaid again. The receipt is kept with a CANCELLED mark and "
             + "cannot be deleted.",
             "Reason for cancelling",
-            confirmText: "Cancel receipt", isDestructive: true);
+            confirmText: "Cancel receipt", danger: true);
         // A null reason means the prompt was dismissed, so nothing is cancelled.
         if (reason == null) return;
 

@@ -8,8 +8,8 @@ namespace SchoolMS.App.ViewModels.Payroll;
 public sealed partial class ComponentDialogViewModel : SavingDialogViewModel
 {
     private readonly SalaryComponent _component;
-    public ComponentKind[] Kinds { get; } = Enum.GetValues<ComponentKind>();
-    public ComponentCalc[] Calcs { get; } = Enum.GetValues<ComponentCalc>();
+    public ComponentKind[] Kinds { get; } = Enum.GetValues<ComponentKind>().Distinct().ToArray();
+    public ComponentCalc[] Calcs { get; } = Enum.GetValues<ComponentCalc>().Distinct().ToArray();
     public override string Title => _component.Id == 0 ? "Add salary component" : "Edit " + _component.Name;
     public bool IsBasic => _component.IsBasic;
 

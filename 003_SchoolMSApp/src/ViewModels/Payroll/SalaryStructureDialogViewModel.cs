@@ -56,7 +56,7 @@ public sealed partial class SalaryStructureDialogViewModel : SavingDialogViewMod
 
     public ObservableCollection<StructureRow> Earnings { get; } = new();
     public ObservableCollection<StructureRow> Deductions { get; } = new();
-    public SalaryPaymentMode[] PaymentModes { get; } = Enum.GetValues<SalaryPaymentMode>();
+    public SalaryPaymentMode[] PaymentModes { get; } = Enum.GetValues<SalaryPaymentMode>().Distinct().ToArray();
 
     [ObservableProperty] private string preview = "";
     [ObservableProperty] private SalaryPaymentMode paymentMode;

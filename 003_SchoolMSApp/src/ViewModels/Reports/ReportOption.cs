@@ -4,9 +4,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using QuestPDF.Fluent;
-using SchoolMS.Core.ReportData;
+using SchoolMS.Core.Reporting;
 using SchoolMS.Reports;
-using SchoolMS.Reports.DataSources;
+using SchoolMS.Data.Repositories;
 
 namespace SchoolMS.App.ViewModels.Reports;
 
@@ -20,3 +20,15 @@ public sealed record ReportOption(
     bool UsesMonth = false,
     bool UsesSection = false,
     bool IsAttendance = false);
+
+/// <summary>Which table a <see cref="ReportOption"/> builds.</summary>
+public enum ReportKind
+{
+    DailyCollection,
+    HeadwiseCollection,
+    Dues,
+    ClassStrength,
+    StudentAttendanceRegister,
+    StaffAttendanceRegister,
+    AttendanceSummary,
+}

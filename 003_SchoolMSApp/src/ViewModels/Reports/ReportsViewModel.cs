@@ -17,17 +17,6 @@ using SchoolMS.Infrastructure.Excel;
 
 namespace SchoolMS.App.ViewModels.Reports;
 
-/// <summary>One report on offer.</summary>
-public sealed record ReportOption(
-    ReportKind Kind,
-    string Name,
-    string Description,
-    bool UsesDates,
-    bool UsesClass,
-    bool UsesMonth = false,
-    bool UsesSection = false,
-    bool IsAttendance = false);
-
 /// <summary>
 /// The office's reports - daily and head-wise collection, dues and defaulters, class strength,
 /// and the attendance registers and summary.

@@ -97,7 +97,7 @@ public sealed partial class AcademicTabViewModel : SettingsTab
             : AcademicSession.SuggestFor(latest.EndDate.AddDays(1));
         var dialog = new SessionEditorDialogViewModel(
             new AcademicSession { Name = name, StartDate = start, EndDate = end },
-            makeCurrentByDefault: true);
+            isNew: true);
         if (!await Ui.ShowDialogAsync(dialog)) return;
 
         if (await RunAsync(async () =>
@@ -120,7 +120,7 @@ public sealed partial class AcademicTabViewModel : SettingsTab
     private async Task EditSessionAsync()
     {
         if (SelectedSession is not { } session) return;
-        var dialog = new SessionEditorDialogViewModel(session, makeCurrentByDefault: false);
+        var dialog = new SessionEditorDialogViewModel(session, isNew: false);
         var ok = await Ui.ShowDialogAsync(dialog);
         if (ok)
         {

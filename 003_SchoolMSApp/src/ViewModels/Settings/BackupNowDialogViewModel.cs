@@ -1,3 +1,6 @@
+using System.IO;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using SchoolMS.App.Services;
 using SchoolMS.App.ViewModels.Base;
 

@@ -73,8 +73,8 @@ public sealed partial class SchoolProfileTabViewModel : SettingsTab
     }
 
     /// <summary>
-    /// Picks an image off disk and stores it as the school logo, resized to 400x400 and cropped
-    /// to fill rather than stored at full size.
+    /// Picks an image off disk and stores it as the school logo, resized to fit 400x400 rather
+    /// than stored at full size.
     /// </summary>
     [RelayCommand]
     private void ChooseLogo()
@@ -83,10 +83,8 @@ public sealed partial class SchoolProfileTabViewModel : SettingsTab
         if (path is null) return;
         try
         {
-            // The 400x400 crop fills both sides, so a wide or tall picture loses its edges rather
-            // than being letterboxed. Logo is only replaced on success; a failed load leaves the
-            // previous logo in place.
-            Logo = ImageTools.LoadResized(path, width: 400, height: 400, forceCrop: true);
+            // Logo is only replaced on success; a failed load leaves the previous logo in place.
+            Logo = ImageTools.LoadResized(path, 400, 400);
         }
         catch (Exception ex)
         {

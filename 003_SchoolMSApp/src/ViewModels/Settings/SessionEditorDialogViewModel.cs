@@ -1,3 +1,5 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using SchoolMS.App.ViewModels.Base;
 using SchoolMS.Core.Academic;
 

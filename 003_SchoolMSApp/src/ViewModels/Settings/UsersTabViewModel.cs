@@ -43,7 +43,7 @@ public sealed partial class UsersTabViewModel : SettingsTab
     [RelayCommand]
     private async Task AddUserAsync()
     {
-        var vm = new UserEditorDialogViewModel(_users, _session.CurrentUser);
+        var vm = new UserEditorDialogViewModel(_users, _session.CurrentUser, null);
         if (!await Ui.ShowDialogAsync(vm))
             return;
 

@@ -4,15 +4,13 @@ using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SchoolMS.App.Services;
-using SchoolMS.App.ViewModels.Academic;
-using SchoolMS.App.ViewModels.Administration;
+using SchoolMS.App.ViewModels.Settings;
 using SchoolMS.App.ViewModels.Attendance;
 using SchoolMS.App.ViewModels.Auth;
 using SchoolMS.App.ViewModels.Certificates;
 using SchoolMS.App.ViewModels.Dashboard;
 using SchoolMS.App.ViewModels.Exams;
 using SchoolMS.App.ViewModels.Fees;
-using SchoolMS.App.ViewModels.Hr;
 using SchoolMS.App.ViewModels.Reports;
 using SchoolMS.App.ViewModels.Students;
 using SchoolMS.Core.Auth;
@@ -122,6 +120,16 @@ public sealed partial class MainViewModel : ObservableObject
     {
         var item = NavItems.FirstOrDefault(n => n.PageType.Name == pageTypeName);
         if (item is not null) SelectedNavItem = item;
+    }
+
+    private void BuildNavigation()
+    {
+        NavItems.Clear();
+        AddItem(NavItem.For<DashboardViewModel>("Dashboard", "\uE80F", "Home"));
+        NavigationItems.AddModuleItems(AddItem);
+        // Settings shows when any of its tabs would.
+        AddItem(NavItem.For<SettingsViewModel>("Settings", "\uE713", "Administration"), Permission.ManageSettings,
+            Permission.ManageSchool, Permission.ManageFees, Permission.Backup, Permission.ManageUsers, Permission.ViewAuditLog);
     }
 
     private void AddItem(NavItem item, params Permission[] anyOf)

@@ -11,12 +11,12 @@ public sealed record NavItem(
     Func<NavigationService, Task> Open)
 {
     /// <summary>
-    /// The page type is checked at compile time. Opening always navigates with initialize set to
-    /// true, so the page reloads its data every time it is opened from the menu.
+    /// The page type is checked at compile time. Opening always navigates to a fresh page, so the
+    /// page reloads its data every time it is opened from the menu.
     /// </summary>
     public static NavItem For<TPage>(string title, string glyph, string group)
         where TPage : SchoolMS.App.ViewModels.Base.PageViewModel
-        => new(title, glyph, group, typeof(TPage), nav => nav.NavigateAsync<TPage>(initialize: true));
+        => new(title, glyph, group, typeof(TPage), nav => nav.NavigateAsync<TPage>());
 
     /// <summary>
     /// Returns the title, so the menu and lists show it as the item's text.

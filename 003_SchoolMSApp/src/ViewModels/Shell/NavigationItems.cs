@@ -1,9 +1,7 @@
-using SchoolMS.App.ViewModels.Administration;
 using SchoolMS.App.ViewModels.Attendance;
 using SchoolMS.App.ViewModels.Certificates;
 using SchoolMS.App.ViewModels.Exams;
 using SchoolMS.App.ViewModels.Fees;
-using SchoolMS.App.ViewModels.Hr;
 using SchoolMS.App.ViewModels.Students;
 using SchoolMS.Core.Auth;
 
@@ -16,9 +14,9 @@ public static class NavigationItems
 {
     public static void AddModuleItems(Action<NavItem, Permission[]> add)
     {
-        add(Item<StudentsViewModel>("Students", glyph: "\uE716", group: "Students"), Permission.StudentsView);
-        add(Item<StudentEditorViewModel>("New admission", glyph: "\uE8FA", group: "Students"), Permission.StudentsWrite);
-        add(Item<PromotionViewModel>("Promotion", glyph: "\uE74A", group: "Students"), Permission.StudentsPromote);
+        add(Item<StudentsViewModel>("Students", glyph: "\uE716", group: "Students"), [Permission.StudentsView]);
+        add(Item<StudentEditorViewModel>("New admission", glyph: "\uE8FA", group: "Students"), [Permission.StudentsWrite]);
+        add(Item<PromotionViewModel>("Promotion", glyph: "\uE74A", group: "Students"), [Permission.StudentsPromote]);
 
         AttendanceNavigation.Add(add);
         ExamNavigation.Add(add);

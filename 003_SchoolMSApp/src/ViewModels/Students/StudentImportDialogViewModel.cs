@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SchoolMS.App.Services;
 using SchoolMS.App.ViewModels.Base;
-using SchoolMS.Core.Exceptions;
 using SchoolMS.Data.Repositories;
 using SchoolMS.Infrastructure.Excel;
 
@@ -95,7 +94,7 @@ public sealed partial class StudentImportDialogViewModel : DialogViewModel
             // so the background work touches no repository.
             _validation = await Task.Run(() =>
             {
-                IReadOnlyList<ImportedStudentRow> parsed = StudentExcel.Read(path);
+                IReadOnlyList<RawStudentRow> parsed = StudentExcel.Read(path);
                 return StudentImportValidator.Validate(parsed, classes, sections, existing, prefix, next);
             });
 

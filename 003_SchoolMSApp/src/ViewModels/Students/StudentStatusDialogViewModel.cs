@@ -9,7 +9,7 @@ namespace SchoolMS.App.ViewModels.Students;
 /// A small dialog asking for the student's new status, and — when leaving — the date and
 /// reason. Closes with <c>true</c> when the change is confirmed.
 /// </summary>
-public sealed class StudentStatusDialogViewModel : DialogViewModel
+public sealed partial class StudentStatusDialogViewModel : DialogViewModel
 {
     /// <summary>
     /// Labels are shown in this order in the dropdown.

@@ -128,6 +128,9 @@ public sealed partial class StudentsViewModel : PageViewModel
             $"{students.Count:N0} students · {boys:N0} boys · {girls:N0} girls";
     });
 
+    private StudentFilter CurrentFilter() => new(_session.SessionId, Search, SelectedClass?.Value,
+        SelectedSection?.Value, SelectedStatus?.Value);
+
     [RelayCommand]
     private void OpenStudent(StudentListItem? student)
     {
@@ -183,7 +186,7 @@ public sealed partial class StudentsViewModel : PageViewModel
             : $"{SelectedClass.Name} - {SelectedSection.Name}";
         if (!await Ui.ConfirmAsync("Assign roll numbers",
             $"Number all active students of {where} as 1, 2, 3… in alphabetical order? Existing roll numbers will be replaced.",
-            "Assign roll numbers", destructive: false)) return;
+            "Assign roll numbers", danger: false)) return;
         // Stays zero if the assignment fails, but the toast is shown only on success.
         var count = 0;
         var done = await RunAsync(async () =>
