@@ -66,6 +66,7 @@ public class AuthTests
         Assert.Equal("Percent", ConcessionKind.Percentage.ToString());
         Assert.Equal("FlatPerPeriod", FineType.FixedPerPeriod.ToString());
         Assert.Equal("Bank", SalaryPaymentMode.BankTransfer.ToString());
+        Assert.Equal(("Fixed", "PercentOfGross", "Earning"), (ComponentCalc.Amount.ToString(), ComponentCalc.OfGross.ToString(), ComponentKind.Allowance.ToString()));
         Assert.Equal("HalfDay", AttendanceStatus.HalfDay.ToString());
         Assert.Equal("H", AttendanceStatus.HalfDay.Code());
     }
