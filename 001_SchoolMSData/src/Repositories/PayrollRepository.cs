@@ -38,7 +38,7 @@ public sealed class PayrollRepository(SqliteConnectionFactory connectionFactory)
 
     public async Task<int> SaveComponentAsync(UserContext user, SalaryComponent component)
     {
-        user.Demand(Permission.ManageStaff);
+        user.Demand(Permission.ManagePayroll);
         var name = component.Name.Trim();
         if (name.Length == 0) throw new InvalidOperationException("Component name is required.");
         if (component.Kind == ComponentKind.Earning && component.Calc == ComponentCalc.PercentOfGross)
@@ -133,7 +133,7 @@ public sealed class PayrollRepository(SqliteConnectionFactory connectionFactory)
 
     public async Task SaveStructureAsync(UserContext user, int staffId, IReadOnlyDictionary<int, long> values, PayDetails pay)
     {
-        user.Demand(Permission.ManageStaff);
+        user.Demand(Permission.ManagePayroll);
         // Percentages are held in hundredths, so 10000 means 100%. For example, 12.5% is stored as
         // 1250.
         if (values.Values.Any(v => v < 0)) throw new InvalidOperationException("Amounts and percentages cannot be negative.");
@@ -256,7 +256,7 @@ public sealed class PayrollRepository(SqliteConnectionFactory connectionFactory)
 
     public async Task<int> AddAdvanceAsync(UserContext user, int staffId, DateOnly givenOn, Money amount, Money monthlyRecovery, string remarks)
     {
-        user.Demand(Permission.ManageStaff);
+        user.Demand(Permission.ManagePayroll);
         if (amount.Paise <= 0 || monthlyRecovery.Paise <= 0) throw new InvalidOperationException("Enter the advance amount and the monthly recovery.");
         if (monthlyRecovery > amount) throw new InvalidOperationException("The monthly recovery cannot be more than the advance.");
 
@@ -303,7 +303,7 @@ public sealed class PayrollRepository(SqliteConnectionFactory connectionFactory)
 
     public async Task<PayrollRun> CreateRunAsync(UserContext user, int year, int month)
     {
-        user.Demand(Permission.ManageStaff);
+        user.Demand(Permission.ManagePayroll);
         var key = PayMonth.Key(year, month);
         var first = new DateOnly(year, month, 1);
         var last = first.AddMonths(1).AddDays(-1);
@@ -409,7 +409,7 @@ public sealed class PayrollRepository(SqliteConnectionFactory connectionFactory)
     /// <summary>Changes LOP days and the one-off amounts on a draft slip, and recalculates it.</summary>
     public async Task<PayrollSlip> UpdateSlipAsync(UserContext user, int slipId, decimal lopDays, Money otherEarnings, Money otherDeductions, Money advanceRecovery, string remarks)
     {
-        user.Demand(Permission.ManageStaff);
+        user.Demand(Permission.ManagePayroll);
         await using var connection = await connectionFactory.OpenAsync();
         await using var tx = connection.BeginTransaction();
 
@@ -465,7 +465,7 @@ public sealed class PayrollRepository(SqliteConnectionFactory connectionFactory)
 
     public async Task FinalizeAsync(UserContext user, int runId, DateOnly paidOn)
     {
-        user.Demand(Permission.ManageStaff);
+        user.Demand(Permission.ManagePayroll);
         await using var connection = await connectionFactory.OpenAsync();
         await using var tx = connection.BeginTransaction();
 
@@ -495,7 +495,7 @@ public sealed class PayrollRepository(SqliteConnectionFactory connectionFactory)
     /// <summary>Reopening is audited with the office's stated reason.</summary>
     public async Task ReopenAsync(UserContext user, int runId, string reason)
     {
-        user.Demand(Permission.ManageStaff);
+        user.Demand(Permission.ManagePayroll);
         if (string.IsNullOrWhiteSpace(reason)) throw new InvalidOperationException("Enter the reason for reopening.");
 
         await using var connection = await connectionFactory.OpenAsync();
@@ -514,7 +514,7 @@ public sealed class PayrollRepository(SqliteConnectionFactory connectionFactory)
 
     public async Task DeleteDraftAsync(UserContext user, int runId)
     {
-        user.Demand(Permission.ManageStaff);
+        user.Demand(Permission.ManagePayroll);
         await using var connection = await connectionFactory.OpenAsync();
         await using var tx = connection.BeginTransaction();
         var status = await connection.ExecuteScalarAsync<string>("SELECT status FROM payroll_runs WHERE id = @runId", new { runId }, tx)

@@ -92,7 +92,8 @@ public class StaffPayrollTests
         await Refused(() => pay.AddAdvanceAsync(Admin, ravi, new(2024, 11, 1), Rs(1000), Rs(2000), ""));
         await pay.AddAdvanceAsync(Admin, ravi, new(2024, 11, 1), Rs(10000), Rs(2000), " festival ");
 
-        var run = await pay.CreateRunAsync(Admin, 2024, 11);
+        // Payroll is the accountant's job as well as the admin's.
+        var run = await pay.CreateRunAsync(Admin with { Role = Role.Accountant }, 2024, 11);
         await Refused(() => pay.CreateRunAsync(Admin, 2024, 11));
         // 1.5 days' loss of pay in a 30-day month leaves 28,500, less the 2,000 instalment.
         var slip = (await pay.GetSlipsAsync(run.Id)).Single();
