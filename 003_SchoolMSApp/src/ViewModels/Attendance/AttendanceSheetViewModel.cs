@@ -18,6 +18,8 @@ public abstract partial class AttendanceSheetViewModel(UiService ui, AttendanceR
 {
     private bool _dirty;
     private bool _loading;
+    // The date that the rows on screen were loaded for.
+    private DateTime? _loadedDate;
 
     protected AttendanceRepository Attendance { get; } = attendance;
     protected AppSession Session { get; } = session;
@@ -54,10 +56,15 @@ public abstract partial class AttendanceSheetViewModel(UiService ui, AttendanceR
     protected async Task LoadSheetAsync()
     {
         // Asks only when there are unsaved edits and rows that would be lost. If the user
-        // declines, nothing reloads, but Date, class or section already show the new choice.
+        // declines, the date, class and section go back to those the rows on screen were loaded
+        // for, and nothing reloads.
         if (_dirty && Rows.Count > 0 &&
             !await Ui.ConfirmAsync("Unsaved attendance", "Discard the marks you have not saved?", "Discard", false))
         {
+            _loading = true;
+            Date = _loadedDate;
+            RestoreChoice();
+            _loading = false;
             return;
         }
 
@@ -85,6 +92,7 @@ public abstract partial class AttendanceSheetViewModel(UiService ui, AttendanceR
 
             // UpdateCounts is handed to the rows so that later status changes refresh the totals
             // and mark the sheet dirty.
+            _loadedDate = Date;
             var (rows, sheet) = await LoadRowsAsync(UpdateCounts);
             Rows.Clear();
             foreach (var r in rows)
@@ -198,6 +206,11 @@ public abstract partial class AttendanceSheetViewModel(UiService ui, AttendanceR
 
     protected abstract Task SaveRowsAsync(IReadOnlyCollection<AttendanceEntry> entries);
 
+    /// <summary>Puts back the page's own choice that the rows on screen were loaded for, without reloading.</summary>
+    protected virtual void RestoreChoice()
+    {
+    }
+
     partial void OnDateChanged(DateTime? value)
     {
         OnPropertyChanged(nameof(DateText));
@@ -224,6 +237,8 @@ public sealed partial class StudentAttendanceViewModel(
     /// not start a load, and only the explicit load at the end runs.
     /// </summary>
     private bool _ready;
+    // The class and section that the rows on screen were loaded for.
+    private (SchoolMS.Core.Academic.SchoolClass? Class, Students.FilterOption<int>? Section) _loaded;
 
     public override string Title => "Student attendance";
 
@@ -281,8 +296,17 @@ public sealed partial class StudentAttendanceViewModel(
         }
     }
 
+    protected override void RestoreChoice()
+    {
+        _ready = false;
+        SelectedClass = _loaded.Class;
+        SelectedSection = _loaded.Section;
+        _ready = true;
+    }
+
     protected override async Task<(IReadOnlyList<MarkRow> Rows, SheetInfo? Sheet)> LoadRowsAsync(Action changed)
     {
+        _loaded = (SelectedClass, SelectedSection);
         if (SelectedClass is null)
         {
             return ([], null);

@@ -96,6 +96,10 @@ public sealed partial class MarksEntryViewModel : PageViewModel
     private bool _ready;
     // Guards the typed grid, so flipping exam or subject can ask before binning it.
     private bool _dirty;
+    // The exam, class, section and subject that the rows on screen were loaded for, and whether a
+    // declined prompt is putting back their class.
+    private (Exam? Exam, SchoolClass? Class, FilterOption<int>? Section, int? SubjectId) _shown;
+    private bool _restoring;
 
     public MarksEntryViewModel(UiService ui, ExamRepository exams, AcademicRepository academic, AppSession session) : base(ui)
     {
@@ -158,6 +162,9 @@ public sealed partial class MarksEntryViewModel : PageViewModel
         SetupNotice = Exams.Count > 0 && SelectedClass is not null && Subjects.Count == 0
             ? $"No subjects are chosen for {SelectedClass.Name}. Choose them in Exam setup › Class subjects."
             : Exams.Count > 0 ? null : SetupNotice;
+        // After a declined prompt put the class back, the rest of the shown choice follows once its
+        // subjects are in, and the rows on screen stay.
+        if (_restoring) { _restoring = false; RestoreShown(); return; }
         _ready = true;
         // A true argument means the page has not loaded a sheet yet, so there are no typed marks
         // to protect.
@@ -166,12 +173,21 @@ public sealed partial class MarksEntryViewModel : PageViewModel
 
     private async Task LoadSheetAsync(bool force = false)
     {
-        // The prompt appears only when there are edited rows. If the user declines, the current
-        // rows stay on screen.
+        // The prompt appears only when there are edited rows. If the user declines, the exam, class,
+        // section and subject go back to those the rows on screen were loaded for, and nothing reloads.
         if (_dirty && Rows.Count > 0 && !force
             && !await Ui.ConfirmAsync("Unsaved marks", "Discard the marks you have not saved?", confirmText: "Discard"))
+        {
+            // Reload ignores the changes below. A change of class refills the sections and
+            // subjects first, and LoadSubjectsAsync then restores the rest.
+            _ready = false;
+            SelectedExam = _shown.Exam;
+            if (SelectedClass == _shown.Class) RestoreShown();
+            else { _restoring = true; SelectedClass = _shown.Class; }
             return;
+        }
         Rows.Clear();
+        _shown = (SelectedExam, SelectedClass, SelectedSection, SelectedSubject?.Id);
         OnPropertyChanged(nameof(HasRows));
         if (SelectedExam is null || SelectedClass is null || SelectedSubject is null)
         { Progress = ""; return; }
@@ -190,6 +206,13 @@ public sealed partial class MarksEntryViewModel : PageViewModel
             _dirty = false;
             UpdateProgress();
         });
+    }
+
+    private void RestoreShown()
+    {
+        SelectedSection = _shown.Section;
+        SelectedSubject = Subjects.FirstOrDefault(s => s.Id == _shown.SubjectId);
+        _ready = true;
     }
 
     private void UpdateProgressAndDirty()
