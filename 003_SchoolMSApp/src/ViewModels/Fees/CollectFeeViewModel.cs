@@ -86,7 +86,7 @@ public sealed partial class CollectFeeViewModel : PageViewModel
     [ObservableProperty]
     public partial bool AllPaid { get; set; }
 
-    public bool CanAdjust => _session.Can(Permission.CollectFees);
+    public bool CanAdjust => _session.Can(Permission.WaiveFine);
     public string SessionName => _session.WorkingSession?.Name ?? "";
 
     // --- this payment ------------------------------------------------------
@@ -268,7 +268,7 @@ public sealed partial class CollectFeeViewModel : PageViewModel
         SuggestedFine = FeeCalculator.SuggestFine(_session.Settings.FinePolicy, selected.Select(d => d.Due), date);
 
         // An operator's own fine survives later recalculations, but only while they hold
-        // CollectFees. Without that permission the suggested fine is written back every time, so a
+        // WaiveFine. Without that permission the suggested fine is written back every time, so a
         // typed fine never sticks.
         if (!_fineEdited || !CanAdjust)
         {

@@ -326,7 +326,7 @@ public sealed partial class ReportsViewModel(
         var classes = await _academic.GetClassesAsync();
 
         var rows = new List<string[]>();
-        int totalStudents = 0, totalBelow = 0;
+        int totalStudents = 0, totalBelow = 0, totalHalfDays = 0;
 
         foreach (var cls in classes)
         {
@@ -350,6 +350,7 @@ public sealed partial class ReportsViewModel(
 
             totalStudents += people.Count;
             totalBelow += below;
+            totalHalfDays += counted.HalfDay;
 
             rows.Add(
             [
@@ -365,9 +366,10 @@ public sealed partial class ReportsViewModel(
         }
 
         // The totals are re-parsed from the row strings, so columns 3 to 5 must stay plain integer
-        // counts in that order. Half days are not carried into the total, which passes 0 for them.
+        // counts in that order. Half days have no column, so they are carried into the total from
+        // the classes' own counts.
         int present = rows.Sum(r => int.Parse(r[3])), absent = rows.Sum(r => int.Parse(r[4])), leave = rows.Sum(r => int.Parse(r[5]));
-        var total = new AttendanceSummary(present, absent, leave, 0);
+        var total = new AttendanceSummary(present, absent, leave, totalHalfDays);
 
         return new ReportTable
         {
@@ -507,7 +509,7 @@ public sealed partial class ReportsViewModel(
     private async Task<ReportTable> StrengthAsync()
     {
         var students = await _students.SearchAsync(
-            new StudentFilter(_session.SessionId, Status: StudentStatus.Active), limit: 20000);
+            new StudentFilter(_session.SessionId, Status: StudentStatus.Active, EnrolledOnly: true), limit: 20000);
 
         // The grouping is by class and section name. A student without a section falls into one
         // group shown as "—".

@@ -215,7 +215,11 @@ public sealed partial class PromotionViewModel : PageViewModel
             MarkPassedOut = index == Classes.Count - 1;
         }
     }
-    partial void OnFromSectionChanged(FilterOption<int>? value) => _ = LoadStudentsAsync();
+    partial void OnFromSectionChanged(FilterOption<int>? value)
+    {
+        OnToClassChanged(ToClass);
+        _ = LoadStudentsAsync();
+    }
     partial void OnToSessionChanged(AcademicSession? value) => _ = LoadStudentsAsync();
     partial void OnToClassChanged(SchoolClass? value)
     {
