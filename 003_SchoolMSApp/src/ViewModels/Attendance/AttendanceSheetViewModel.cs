@@ -90,9 +90,9 @@ public abstract partial class AttendanceSheetViewModel(UiService ui, AttendanceR
                     ? $"{Day.DayOfWeek} is a weekly off. Mark attendance only if the school was open."
                     : null;
 
+            _loadedDate = Date;
             // UpdateCounts is handed to the rows so that later status changes refresh the totals
             // and mark the sheet dirty.
-            _loadedDate = Date;
             var (rows, sheet) = await LoadRowsAsync(UpdateCounts);
             Rows.Clear();
             foreach (var r in rows)
