@@ -198,6 +198,9 @@ WHERE id <> @Id AND start_date <= @EndDate AND end_date >= @StartDate LIMIT 1";
                 new { order = i + 1, id = ordered[i] }, transaction);
         }
 
+        await AuditRepository.WriteAsync(connection, transaction, user.Id, "Move", "Class", id,
+            $"Moved to place {target + 1}");
+
         transaction.Commit();
     }
 

@@ -185,11 +185,14 @@ public sealed class FeeRepository(SqliteConnectionFactory connectionFactory)
     public async Task<int> CopyStructureAsync(UserContext user, int fromSessionId, int toSessionId)
     {
         user.Demand(Permission.ManageFees);
+        // Copying a session onto itself is refused, since the clearing below would leave it empty.
+        if (fromSessionId == toSessionId)
+            throw new InvalidOperationException("A session's fee structure cannot be copied onto itself.");
         using SqliteConnection connection = await connectionFactory.OpenAsync();
         using SqliteTransaction transaction = connection.BeginTransaction();
 
         // The target session's structure is cleared before copying, so the copy replaces it rather
-        // than merging. Copying a session onto itself leaves it empty.
+        // than merging.
         await connection.ExecuteAsync("DELETE FROM fee_structures WHERE session_id = @toSessionId", new { toSessionId }, transaction);
         // The returned count is the number of rows inserted, and zero when the source session has
         // no structure.

@@ -230,7 +230,9 @@ public sealed class UserRepository
             new { username = username.Trim() });
         if (id is null) return false;
 
-        // Recovering an account restores access, so it also re-enables it.
+        // Recovering an account restores access, so it also re-enables it, once the new password
+        // has passed the policy.
+        EnsureValidPassword(newPassword);
         await connection.ExecuteAsync("UPDATE users SET is_active = 1 WHERE id = @id", new { id });
         // The recovered admin is recorded as their own actor in the audit log.
         await SetPasswordAsync(id, id.Value, newPassword, "Password reset with recovery key");

@@ -46,6 +46,8 @@ public class FeeRepositoryTests
         async Task<IEnumerable<FeeStructureEntry>> Structure(int id) => (await fees.GetStructureAsync(id)).OrderBy(e => e.ClassId).ThenBy(e => e.FeeHeadId);
         Assert.Equal(3, await fees.CopyStructureAsync(Admin, session, next));
         Assert.Equal(await Structure(session), await Structure(next));
+        await Refused(() => fees.CopyStructureAsync(Admin, next, next));
+        Assert.Equal(await Structure(session), await Structure(next));
 
         await fees.DeleteHeadAsync(Admin, lab);
         Assert.Equal([new(classI, tuition, Rs(1500)), new(classII, tuition, Rs(1800))], await Structure(next));

@@ -112,6 +112,9 @@ public class SetupUserTests
 
         await new SetupRepository(db.Factory).RegenerateRecoveryKeyAsync(Admin, "WXYZ-WXYZ-WXYZ-WXYZ-WXYZ");
         Assert.False(await users.ResetWithRecoveryKeyAsync("admin", "ABCD-EFGH-JKLM-NPQR-STUV", "reset5678"));
+        await using (var connection = await db.Factory.OpenAsync())
+            await connection.ExecuteAsync("UPDATE users SET is_active = 0");
         await Refused(() => users.ResetWithRecoveryKeyAsync("admin", "WXYZ-WXYZ-WXYZ-WXYZ-WXYZ", "short"));
+        Assert.Equal(LoginResult.Disabled, (await users.AuthenticateAsync("admin", "reset1234")).Result);
     }
 }
