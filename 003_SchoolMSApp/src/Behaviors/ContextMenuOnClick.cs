@@ -19,17 +19,21 @@ public static class ContextMenuOnClick
 
     private static void OnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not Button button || !(bool)e.NewValue) return;
-        // The handler is added on every true value and never removed; setting it false does not
-        // stop the menu opening.
-        button.Click += (_, _) =>
-        {
-            // A button without a menu ignores the click.
-            if (button.ContextMenu is null) return;
-            button.ContextMenu.PlacementTarget = button;
-            button.ContextMenu.Placement = PlacementMode.Top;
-            ((FrameworkElement)button.ContextMenu).DataContext = button.DataContext;
-            button.ContextMenu.IsOpen = true;
-        };
+        if (d is not Button button) return;
+        // Removing before adding keeps at most one handler, and false leaves none, so the menu no
+        // longer opens.
+        button.Click -= OnClick;
+        if ((bool)e.NewValue) button.Click += OnClick;
+    }
+
+    private static void OnClick(object sender, RoutedEventArgs e)
+    {
+        var button = (Button)sender;
+        // A button without a menu ignores the click.
+        if (button.ContextMenu is null) return;
+        button.ContextMenu.PlacementTarget = button;
+        button.ContextMenu.Placement = PlacementMode.Top;
+        ((FrameworkElement)button.ContextMenu).DataContext = button.DataContext;
+        button.ContextMenu.IsOpen = true;
     }
 }

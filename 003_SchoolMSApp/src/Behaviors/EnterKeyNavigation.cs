@@ -39,7 +39,11 @@ public static class EnterKeyNavigation
         // bound to them still fires.
         if (e.Key != Key.Enter || Keyboard.Modifiers != ModifierKeys.None) return;
         if (e.OriginalSource is TextBox { AcceptsReturn: true }) return;     // multiline box takes a newline
-        if (e.OriginalSource is ComboBox { IsDropDownOpen: true }) return;   // Enter commits the highlighted item
+        // Enter commits the highlighted item. With the dropdown open, the key comes from the combo box, the
+        // highlighted item, or the edit box of an editable combo box.
+        var combo = e.OriginalSource as ComboBox ?? (e.OriginalSource as FrameworkElement)?.TemplatedParent as ComboBox
+            ?? ItemsControl.ItemsControlFromItemContainer(e.OriginalSource as DependencyObject) as ComboBox;
+        if (combo is { IsDropDownOpen: true }) return;
         // Move only from the form's plain fields (text boxes, closed combo boxes, check/radio buttons, date
         // pickers). Not from a command button — it binds Enter via IsDefault — so Enter still triggers it.
         if (e.OriginalSource is not (TextBox or ComboBox or ComboBoxItem or DatePicker or CheckBox or RadioButton))

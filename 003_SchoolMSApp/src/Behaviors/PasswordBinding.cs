@@ -19,7 +19,7 @@ public static class PasswordBinding
         DependencyProperty.RegisterAttached("Password", typeof(string), typeof(PasswordBinding),
             new FrameworkPropertyMetadata(null,
                 FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                OnPasswordChanged));
+                OnPasswordChanged, Subscribe));
 
     /// <summary>
     /// Private flag set while the box pushes its own text outward, so the change callback does not
@@ -42,6 +42,20 @@ public static class PasswordBinding
         if (!(bool)d.GetValue(IsUpdatingProperty) && box.Password != (string?)e.NewValue)
             box.Password = (string?)e.NewValue ?? "";
         box.PasswordChanged += OnBoxPasswordChanged;
+    }
+
+    /// <summary>
+    /// Coercion runs each time the binding sets a value, even one equal to the default null, which
+    /// raises no change; so the box is subscribed when the bound password starts as null too.
+    /// </summary>
+    private static object? Subscribe(DependencyObject d, object? value)
+    {
+        if (d is PasswordBox box)
+        {
+            box.PasswordChanged -= OnBoxPasswordChanged;
+            box.PasswordChanged += OnBoxPasswordChanged;
+        }
+        return value;
     }
 
     private static void OnBoxPasswordChanged(object sender, RoutedEventArgs e)

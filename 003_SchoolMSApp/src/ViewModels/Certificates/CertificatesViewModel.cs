@@ -74,9 +74,9 @@ public sealed partial class CertificatesViewModel : PageViewModel
     [ObservableProperty]
     private string _registerSearch;
 
-    partial void OnTypeFilterChanged(FilterOption<CertificateType>? value) => LoadRegisterAsync();
-    partial void OnRegisterSearchChanged(string value) => LoadRegisterAsync();
-    partial void OnShowCancelledChanged(bool value) => LoadRegisterAsync();
+    partial void OnTypeFilterChanged(FilterOption<CertificateType>? value) => _ = RunAsync(LoadRegisterAsync);
+    partial void OnRegisterSearchChanged(string value) => _ = RunAsync(LoadRegisterAsync);
+    partial void OnShowCancelledChanged(bool value) => _ = RunAsync(LoadRegisterAsync);
 
     public bool HasStudent => SelectedStudent is not null;
     public bool CanIssue => _session.Can(Permission.CertificateIssue);
@@ -112,6 +112,7 @@ public sealed partial class CertificatesViewModel : PageViewModel
                 FatherName = incoming.FatherName,
                 Status = incoming.Status,
             };
+            StudentResults.Clear();
             StudentResults.Add(item);
             SelectedStudent = item;
             // Filters the register to the incoming student's admission number so their
@@ -137,7 +138,7 @@ public sealed partial class CertificatesViewModel : PageViewModel
         {
             return;
         }
-        await SearchStudentsAsync();
+        await RunAsync(() => SearchStudentsAsync());
     }
 
     /// <summary>
@@ -189,6 +190,8 @@ public sealed partial class CertificatesViewModel : PageViewModel
         bool withCancelled = ShowCancelled;
         IReadOnlyList<Certificate> rows = await _certificates.ListAsync(
             new CertificateFilter(kind, search, null, withCancelled), 5000);
+        // A query whose filters changed while it ran gives way to the query for the new ones.
+        if (kind != TypeFilter?.Value || search != RegisterSearch || withCancelled != ShowCancelled) return;
         // Remember the selected id before clearing, since clearing the collection drops the
         // selection.
         int? selected = SelectedCertificate?.Id;

@@ -182,11 +182,15 @@ public sealed partial class ExamSetupViewModel : PageViewModel
 
     private async Task LoadClassSubjectsAsync()
     {
-        ClassSubjectOptions.Clear();
+        var selected = SelectedClass;
         // With no working session there is no session to read assignments from, so the list is
         // left empty.
-        if (SelectedClass is null || _session.WorkingSession is null) return;
-        var assigned = await _exams.GetClassSubjectsAsync(_session.SessionId, SelectedClass.Id);
+        if (selected is null || _session.WorkingSession is null) { ClassSubjectOptions.Clear(); return; }
+        var assigned = await _exams.GetClassSubjectsAsync(_session.SessionId, selected.Id);
+        // The list is cleared only once the read is back, and a load overtaken by another class
+        // adds nothing, so overlapping loads never both fill it.
+        if (selected != SelectedClass) return;
+        ClassSubjectOptions.Clear();
         var chosen = assigned.Select(s => s.Id).ToHashSet();
         // Inactive subjects are hidden unless the class already has them, so an existing
         // assignment stays visible and is kept on the next save.
@@ -320,9 +324,9 @@ public sealed partial class ExamSetupViewModel : PageViewModel
         var bands = new List<GradeBand>();
         foreach (var r in GradeBands)
         {
-            // Parsed with the invariant culture, so "33.5" is read the same on any machine and
-            // "33,5" is rejected. The limits are inclusive: 0 and 100 both pass.
-            if (!decimal.TryParse(r.MinPercent, System.Globalization.NumberStyles.Number,
+            // Parsed with the invariant culture and no thousands separator, so "33.5" is read the
+            // same on any machine and "33,5" is rejected. The limits are inclusive: 0 and 100 both pass.
+            if (!decimal.TryParse(r.MinPercent, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                     System.Globalization.CultureInfo.InvariantCulture, out var min) || min < 0 || min > 100
                 || string.IsNullOrWhiteSpace(r.Grade))
             {

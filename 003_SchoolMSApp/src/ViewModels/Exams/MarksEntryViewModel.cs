@@ -265,7 +265,8 @@ public sealed partial class MarksEntryViewModel : PageViewModel
         SelectedSection = Sections.Count == 2 ? Sections[1] : Sections[0];
         // Passing the earlier ready state makes the first load after navigation skip the discard
         // prompt. Later class changes still ask before throwing edits away.
-        _ = LoadSubjectsAsync(wasReady);
+        // Run through RunAsync, so a failed load is reported.
+        _ = RunAsync(() => LoadSubjectsAsync(wasReady));
     }
     partial void OnSelectedSectionChanged(FilterOption<int>? value) => Reload();
     partial void OnSelectedSubjectChanged(Subject? value) => Reload();

@@ -61,8 +61,9 @@ public sealed partial class FeeSettingsTabViewModel : SettingsTab
         DueDay = settings.FeeDueDay.ToString();
         // First throws if the stored fine type is not one of the three listed options.
         SelectedFineType = FineTypes.First(f => f.Value == settings.FineType);
-        FineAmount = settings.FineAmount.Rupees.ToString("0.##");
-        FineMax = settings.FineMaxPerPeriod.Rupees.ToString("0.##");
+        // Written with the invariant culture, the one AmountParser reads back on save.
+        FineAmount = settings.FineAmount.Rupees.ToString("0.##", CultureInfo.InvariantCulture);
+        FineMax = settings.FineMaxPerPeriod.Rupees.ToString("0.##", CultureInfo.InvariantCulture);
         GraceDays = settings.FineGraceDays.ToString();
         SelectedFormat = Formats.First(f => f.Value == settings.ReceiptFormat);
         ReceiptPrefix = settings.ReceiptPrefix;

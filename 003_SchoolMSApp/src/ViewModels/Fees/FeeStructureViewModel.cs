@@ -197,6 +197,9 @@ public sealed partial class FeeStructureViewModel : PageViewModel
         // The save happens before the dialog opens, because the reload after a head change
         // rebuilds every cell from stored data.
         if (IsDirty) await SaveAsync();
+        // A save stopped by an invalid cell, or one that failed, leaves the amounts unsaved, so the
+        // head is not edited and nothing reloads over them.
+        if (IsDirty) return;
 
         var dialog = new FeeHeadDialogViewModel(head);
         if (!await Ui.ShowDialogAsync(dialog)) return;

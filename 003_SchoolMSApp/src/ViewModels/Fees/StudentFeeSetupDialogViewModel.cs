@@ -76,9 +76,8 @@ public sealed partial class StudentFeeSetupDialogViewModel : DialogViewModel
         // when every row passes.
         foreach (var row in Concessions.Where(c => !string.IsNullOrWhiteSpace(c.ValueText)))
         {
-            // A null kind is checked as an amount here, although ToSetup stores it as a
-            // percentage.
-            if (row.Kind?.Value == ConcessionKind.Percentage)
+            // A null kind is checked as a percentage, the kind ToSetup stores it as.
+            if (row.Kind?.Value is null or ConcessionKind.Percentage)
             {
                 if (!long.TryParse(row.ValueText.Trim().TrimEnd('%'), out var pct) ||
                     pct is < 0 or > 100)

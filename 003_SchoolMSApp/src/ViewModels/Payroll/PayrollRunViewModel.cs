@@ -68,6 +68,8 @@ public sealed partial class SlipRow : ObservableObject
         // Slip has a private setter with no notification, so its dependents are refreshed here.
         OnPropertyChanged(nameof(Slip));
         OnPropertyChanged(nameof(IsInvalid));
+        OnPropertyChanged(nameof(Name)); OnPropertyChanged(nameof(Code));
+        OnPropertyChanged(nameof(Designation)); OnPropertyChanged(nameof(LopHint));
     }
 
     private void Edited()

@@ -39,6 +39,8 @@ public sealed partial class ReportsViewModel(
     private readonly AppSession _session = session;
     private readonly PrintService _print = print;
     private bool _ready;
+    // Counts the report runs, so only the newest one sets Report.
+    private int _runs;
 
     /// <summary>
     /// This is the percentage below which a student is flagged in the attendance summary. The "75%"
@@ -127,7 +129,7 @@ public sealed partial class ReportsViewModel(
         if (_ready)
         {
             // This is fire-and-forget: the task is not awaited, so changing several filters
-            // quickly can start overlapping runs, and whichever finishes last sets Report.
+            // quickly can start overlapping runs, and only the newest one sets Report.
             GenerateAsync();
         }
     }
@@ -177,6 +179,7 @@ public sealed partial class ReportsViewModel(
     [RelayCommand]
     private Task GenerateAsync() => RunAsync(async () =>
     {
+        var run = ++_runs;
         if (SelectedOption is null)
         {
             return;
@@ -193,7 +196,7 @@ public sealed partial class ReportsViewModel(
         }
         var range = $"{fromDate.ToDisplay()} to {toDate.ToDisplay()}";
 
-        Report = SelectedOption.Kind switch
+        var report = SelectedOption.Kind switch
         {
             ReportKind.DailyCollection => await DailyAsync(fromDate, toDate, range),
             ReportKind.HeadwiseCollection => await HeadwiseAsync(fromDate, toDate, range),
@@ -203,6 +206,7 @@ public sealed partial class ReportsViewModel(
             ReportKind.AttendanceSummary => await AttendanceSummaryAsync(fromDate, toDate, range),
             _ => await StrengthAsync()
         };
+        if (run == _runs) Report = report;
     });
 
     // ------------------------------------------------------------ attendance registers

@@ -39,9 +39,11 @@ public sealed partial class GlobalSearchViewModel : ObservableObject
         // Each keystroke restarts the 220 ms wait, so only the last edit in a burst triggers a
         // search.
         _debounce.Stop();
-        // A blank query hides the popup at once and skips the search.
+        // A blank query hides the popup at once and skips the search; a search still awaiting its
+        // reply is dropped.
         if (string.IsNullOrWhiteSpace(value))
         {
+            _version++;
             Results.Clear();
             IsOpen = false;
             return;

@@ -204,6 +204,9 @@ public sealed partial class PromotionViewModel : PageViewModel
     {
         Fill(FromSections, value);
         FromSection = FromSections.FirstOrDefault();
+        // The new class's "All sections" entry equals the old one, and an equal value raises no
+        // section change, so the rows of the new class are loaded here.
+        _ = LoadStudentsAsync();
 
         // Default to the next class; offer pass-out for the last one.
         if (value is not null)
