@@ -47,9 +47,9 @@ public sealed class PayrollRun
     /// </summary>
     public string MonthName => PayMonth.Display(Month);
     /// <summary>
-    /// Only Finalized counts here; a Paid run is not reported as final.
+    /// A Finalized run is final, and so is one that has moved on to Paid.
     /// </summary>
-    public bool IsFinal => Status == PayrollStatus.Finalized;
+    public bool IsFinal => Status is PayrollStatus.Finalized or PayrollStatus.Paid;
 }
 
 /// <summary>One staff member's payroll identification and payment details. (Part 5.16.1A)</summary>

@@ -109,6 +109,8 @@ public class StaffPayrollTests
         await pay.FinalizeAsync(Admin, run.Id, new(2024, 12, 1));
         var finalized = (await pay.GetRunAsync("2024-11"))!;
         Assert.Equal((PayrollStatus.Finalized, (DateOnly?)new DateOnly(2024, 12, 1)), (finalized.Status, finalized.PaidOn));
+        // A run that has moved on to Paid is as final as a finalized one.
+        Assert.True(new PayrollRun { Month = finalized.Month, Status = PayrollStatus.Paid }.IsFinal);
         Assert.Equal((Rs(3000), "festival"), (await pay.GetAdvancesAsync(ravi)).Select(a => (a.Recovered, a.Remarks)).Single());
         Assert.Equal([(slip.Id, Rs(26400))], (await pay.GetStaffSlipsAsync(ravi)).Select(s => (s.Id, s.Net)));
         await Refused(() => pay.UpdateSlipAsync(Admin, slip.Id, 0, Money.Zero, Money.Zero, Money.Zero, ""));
